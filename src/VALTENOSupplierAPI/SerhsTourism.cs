@@ -553,7 +553,7 @@ namespace HotelSources
                 {
 
                     string accType = string.Empty;
-                    foreach (XmlNode h in XMLdoc.SelectSingleNode("//accommodations"))
+                    foreach (XmlNode h in XMLdoc.SelectNodes("//accommodations/accommodation"))
                     {
                         accType = string.Empty;
                         if (h.Attributes["code"].InnerText == id[1])
@@ -674,7 +674,7 @@ namespace HotelSources
                                         }
                                         #endregion
                                         comparearray1.TotalPrice = TotalAmount;
-                                        comparearray1.RoomTypeCode = node.Attributes["code"].InnerText + "|" + room.Attributes["code"].InnerText + "|" + room.Attributes["ticket"].InnerText + "|" + accType + "|" + OfferID + "|" + supplinfo;
+                                        comparearray1.RoomTypeCode = node.Attributes["code"].InnerText + "|" + room.Attributes["code"].InnerText + "|" + room.Attributes["ticket"].InnerText + "|" + accType + "|" + OfferID + "|" + supplinfo + "|" + h.Attributes["code"].InnerText;
                                         comparearray1.RoomAmenities = _bAmenity;
                                         comparearray1.OtherFacilities = strHotelDescription;
 
