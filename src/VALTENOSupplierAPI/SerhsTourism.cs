@@ -59,7 +59,7 @@ namespace HotelSources
 
                                 Parallel.ForEach(pSearchRequest.Request.HotelCity.SerhsTourismCode.Split(','), CityCode =>
                                 {
-                                    string Request = GetSearchRQ(CityCode);
+                                    string Request = GetSearchRQ(CityCode), searchRS = string.Empty;
 
                                     if (GetSupplierRS(Request, HotelActionURL, ref searchRS))
                                     {
