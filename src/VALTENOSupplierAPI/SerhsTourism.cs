@@ -61,7 +61,7 @@ namespace HotelSources
                                 {
                                     string Request = GetSearchRQ(CityCode), searchRS = string.Empty;
 
-                                    if (GetSupplierRS(Request, HotelActionURL, ref searchRS))
+                                    if (GetSupplierRS(Request, HotelActionURL, ref searchRS)) lock (response_multi)
                                     {
                                         RequestXml += HideCredentials(Request).Replace("<?xml version='1.0' encoding='utf-8'?>", "");
                                         ResponseXml += searchRS;

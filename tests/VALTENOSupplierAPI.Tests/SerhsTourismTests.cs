@@ -111,7 +111,10 @@ namespace VALTENOSupplierAPI.Tests
         [Fact]
         public void Search_TwoCities_GivesTheHotelsOfBoth()
         {
-            Assert.Equal(new[] { "H100", "H101", "H200" }, Codes(Search(_twoCities)));
+            HotelSearchRS response = Search(_twoCities);
+
+            Assert.Equal(new[] { "H100", "H101", "H200" }, Codes(response));
+            Assert.Equal(new[] { "BB", "FB", "HB", "RO" }, response.Filter.Meals.Split(',').OrderBy(m => m));
         }
 
         [Fact]
