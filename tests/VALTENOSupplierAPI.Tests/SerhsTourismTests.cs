@@ -74,17 +74,21 @@ namespace VALTENOSupplierAPI.Tests
             return Common.Deserialize<HotelRoomRS>(Run("price", request, hotelId));
         }
 
-        private CheckRatesRS CheckRates(int room)
+        private CheckRatesRS CheckRates(string roomTypeCode)
+        {
+            return Common.Deserialize<CheckRatesRS>(Run("checkrates", Example("checkrates").Replace("PASTE-ROOMTYPECODE-FROM-PRICE", roomTypeCode)));
+        }
+
+        private string RoomTypeCode(int room)
         {
             Run("search", _search);
-            string roomTypeCode = Price(_search, "GT100|H100").RoomTypes[room].RoomTypeCode;
-            return Common.Deserialize<CheckRatesRS>(Run("checkrates", Example("checkrates").Replace("PASTE-ROOMTYPECODE-FROM-PRICE", roomTypeCode)));
+            return Price(_search, "GT100|H100").RoomTypes[room].RoomTypeCode;
         }
 
         private HotelBookRS Book(int room)
         {
-            Assert.Equal("Success", CheckRates(room).Status);
-            string roomTypeCode = Common.Deserialize<CheckRatesRQ>(File.ReadAllText(Path.Combine(_folder, "checkrates.xml"))).Accommodation.RoomTypeCode;
+            string roomTypeCode = RoomTypeCode(room);
+            Assert.Equal("Success", CheckRates(roomTypeCode).Status);
             return Common.Deserialize<HotelBookRS>(Run("book", Example("book").Replace("PASTE-ROOMTYPECODE-FROM-PRICE", roomTypeCode)));
         }
 
@@ -152,7 +156,7 @@ namespace VALTENOSupplierAPI.Tests
         [Fact]
         public void CheckRates_PreBooksAPricedRoom()
         {
-            CheckRatesRS response = CheckRates(0);
+            CheckRatesRS response = CheckRates(RoomTypeCode(0));
 
             Assert.Equal("Success", response.Status);
             Assert.Equal("352.00", response.TotalAmount);
