@@ -11,7 +11,11 @@ namespace Core
 
         private static string GetPath(string name, string folder)
         {
-            return Path.Combine(ConfigurationManager.AppSettings["XmlPath"], folder, name);
+            string root = Path.GetFullPath(ConfigurationManager.AppSettings["XmlPath"]);
+            string path = Path.GetFullPath(Path.Combine(root, folder, name));
+            if (Path.GetRelativePath(root, path).StartsWith(".."))
+                throw new ArgumentException("path outside XmlPath: " + name);
+            return path;
         }
 
         public static void SaveXml(string name, string xml, string folder)
