@@ -9,6 +9,7 @@ using System.Xml;
 using System.Data;
 using System.Linq;
 using System.Configuration;
+using System.Security;
 using System.IO.Compression;
 using System.Threading.Tasks;
 using System.Collections.Concurrent;
@@ -19,9 +20,9 @@ namespace HotelSources
     {
         #region priavteMembers
         private HotelSearchRQ _searchRequest;
-        public static string _userName = string.Empty;
-        public static string _password = string.Empty;
-        public static string _Branch = string.Empty;
+        public string _userName = string.Empty;
+        public string _password = string.Empty;
+        public string _Branch = string.Empty;
         string traceid = string.Empty;
         public static string HotelActionURL = "https://apissl.serhstourism.com/wsserhs/serhstourism"; //Live
         #endregion
@@ -299,7 +300,7 @@ namespace HotelSources
                             h.BasicPropertyInfo.HotelName = HtlNode.Value;
 
                         HtlNode = hotel.SelectSingleNode("city"); // address node
-                        if (HtlNode != null && h.BasicPropertyInfo.Address == null || h.BasicPropertyInfo.Address.AddressLines == null)
+                        if (HtlNode != null && (h.BasicPropertyInfo.Address == null || h.BasicPropertyInfo.Address.AddressLines == null))
                         {
                             h.BasicPropertyInfo.Address = new AddressType();
                             h.BasicPropertyInfo.Address.AddressLines = new string[1];
@@ -579,7 +580,7 @@ namespace HotelSources
                             if (HtlNode != null && string.IsNullOrEmpty(_response.CityName))
                             {
                                 if (string.IsNullOrEmpty(_response.CityName) && (HtlNode.Attributes["name"] != null)) _response.CityName = HtlNode.Attributes["name"].Value;
-                                if (h.Attributes["zipCode"] != null && !string.IsNullOrEmpty(HtlNode.Attributes["zipCode"].Value)) _response.PostCode = HtlNode.Attributes["zipCode"].Value;
+                                if (HtlNode.Attributes["zipCode"] != null && !string.IsNullOrEmpty(HtlNode.Attributes["zipCode"].Value)) _response.PostCode = HtlNode.Attributes["zipCode"].Value;
                             }
                             if (string.IsNullOrEmpty(_response.CountryName) && (h.SelectSingleNode("country") != null)) _response.CountryName = h.SelectSingleNode("country/@name").Value;
                             HotelProperty.GetCityInfo(ref _response, _searchRequest.Request.HotelCity);
@@ -640,7 +641,7 @@ namespace HotelSources
                                             }
 
                                             comparearray1.AdditionalDetails = message;
-                                            supplinfo = (supplinfo != "" ? ";" : "") + as1.Attributes["code"].InnerText + "*" + as1.Attributes["name"].InnerText + "*" + as1.Attributes["obligatory"].InnerText + "*" + as1.Attributes["type"].InnerText + "*" + extrainfo;
+                                            supplinfo += (supplinfo != "" ? ";" : "") + as1.Attributes["code"].InnerText + "*" + as1.Attributes["name"].InnerText + "*" + as1.Attributes["obligatory"].InnerText + "*" + as1.Attributes["type"].InnerText + "*" + extrainfo;
                                         }
 
                                     }
@@ -778,7 +779,7 @@ namespace HotelSources
                                             }
                                             if (CancelPolicyList[i].AmountPercent.Amount != CancelPolicyList[i-1].AmountPercent.Amount)
                                             {
-                                                if(CancelPolicyList[i].Start.Date < CancelPolicyList[i].End.Date)
+                                                if(CancelPolicyList[i].Start.Date < CancelPolicyList[i].End.Date || i == CancelPolicyList.Count - 1)
                                                 {
                                                     CancelPolicyList[i].End = CancelPolicyList[i].End;
                                                     CancelPolicyList2.Add(CancelPolicyList[i]);
@@ -791,7 +792,7 @@ namespace HotelSources
                                             }
                                             else
                                             {
-                                                CancelPolicyList2[i - 1].End = CancelPolicyList[i].End;
+                                                CancelPolicyList2[CancelPolicyList2.Count - 1].End = CancelPolicyList[i].End;
                                             }
 
                                         }
@@ -926,14 +927,14 @@ namespace HotelSources
                 _requestBody.Append("<room type='" + CheckRequest.Accommodation.RoomTypeCode.Split('|')[3] + "' adults='" + CheckRequest.Rooms[i].TotalAdult.ToString() + "' children='" + CheckRequest.Rooms[i].TotalChild.ToString() + "'>");
                 for (int j = 0; j <= CheckRequest.Rooms[i].Adults.Length - 1; j++)
                 {
-                        _requestBody.Append("<adult name='" + CheckRequest.Rooms[i].Adults[j].FirstName + "' surname='" + CheckRequest.Rooms[i].Adults[j].LastName + "' dateOfBirth='" + CheckRequest.Rooms[i].Adults[j].DOB + "' documentType='0' document='" + CheckRequest.Rooms[i].Adults[j].DocumentId + "'/>"); //document is number
+                        _requestBody.Append("<adult name='" + SecurityElement.Escape(CheckRequest.Rooms[i].Adults[j].FirstName) + "' surname='" + SecurityElement.Escape(CheckRequest.Rooms[i].Adults[j].LastName) + "' dateOfBirth='" + SecurityElement.Escape(CheckRequest.Rooms[i].Adults[j].DOB) + "' documentType='0' document='" + SecurityElement.Escape(CheckRequest.Rooms[i].Adults[j].DocumentId) + "'/>"); //document is number
                 }
 
                 if (CheckRequest.Rooms[i].Childs != null && CheckRequest.Rooms[i].Childs.Length != 0)
                 {
                     for (int k = 0; k <= CheckRequest.Rooms[i].Childs.Length - 1; k++)
                     {
-                        _requestBody.Append("<child name='" + CheckRequest.Rooms[i].Childs[k].FirstName + "' surname='" + CheckRequest.Rooms[i].Childs[k].LastName + "' dateOfBirth='" + CheckRequest.Rooms[i].Childs[k].DOB + "' documentType='0' document='" + CheckRequest.Rooms[i].Childs[k].DocumentId + "'/>"); //document is number
+                        _requestBody.Append("<child name='" + SecurityElement.Escape(CheckRequest.Rooms[i].Childs[k].FirstName) + "' surname='" + SecurityElement.Escape(CheckRequest.Rooms[i].Childs[k].LastName) + "' dateOfBirth='" + SecurityElement.Escape(CheckRequest.Rooms[i].Childs[k].DOB) + "' documentType='0' document='" + SecurityElement.Escape(CheckRequest.Rooms[i].Childs[k].DocumentId) + "'/>"); //document is number
                     }
                 }
                 _requestBody.Append("</room>");
@@ -1096,7 +1097,7 @@ namespace HotelSources
                             }
                             if (CancelPolicyList[i].AmountPercent.Amount != CancelPolicyList[i - 1].AmountPercent.Amount)
                             {
-                                if (CancelPolicyList[i].Start.Date < CancelPolicyList[i].End.Date)
+                                if (CancelPolicyList[i].Start.Date < CancelPolicyList[i].End.Date || i == CancelPolicyList.Count - 1)
                                 {
                                     CancelPolicyList[i].End = CancelPolicyList[i].End;
                                     CancelPolicyList2.Add(CancelPolicyList[i]);
@@ -1108,7 +1109,7 @@ namespace HotelSources
                             }
                             else
                             {
-                                CancelPolicyList2[i - 1].End = CancelPolicyList[i].End;
+                                CancelPolicyList2[CancelPolicyList2.Count - 1].End = CancelPolicyList[i].End;
                             }
                         }
                         CancelPolicyList.Clear();
@@ -1162,7 +1163,7 @@ namespace HotelSources
                                     if (!CheckRatesRequest.Accommodation.RoomTypeCode.Split('|')[5].Split(';')[i].Split('*')[1].ToLower().Contains("city tax")) _preBookResponse.ImportantInfo = _preBookResponse.ImportantInfo + " " + CheckRatesRequest.Accommodation.RoomTypeCode.Split('|')[5].Split(';')[i].Split('*')[3];
                                     for (int j = 0; j <= CheckRatesRequest.Accommodation.RoomTypeCode.Split('|')[5].Split(';')[i].Split('*')[4].Split(';').Length - 1; j++)
                                     {
-                                        if (CheckRatesRequest.Accommodation.RoomTypeCode.Split('|')[5].Split(';')[i].Split('*')[4] != "") _preBookResponse.ImportantInfo = _preBookResponse.ImportantInfo + " and price is " + CheckRatesRequest.Accommodation.RoomTypeCode.Split('|')[5].Split(';')[i].Split('*')[4].Split(';')[4].Replace(",", ".");
+                                        if (CheckRatesRequest.Accommodation.RoomTypeCode.Split('|')[5].Split(';')[i].Split('*')[4] != "") _preBookResponse.ImportantInfo = _preBookResponse.ImportantInfo + " and price is " + CheckRatesRequest.Accommodation.RoomTypeCode.Split('|')[5].Split(';')[i].Split('*')[8].Replace(",", ".");
 
                                     }
                                     _preBookResponse.ImportantInfo += "<br/>";
@@ -1343,7 +1344,7 @@ namespace HotelSources
                                     if (!BookingRQ.Accommodation.RoomTypeCode.Split('|')[5].Split(';')[s].Split('*')[1].ToLower().Contains("city tax")) BookResponse.ImportantInfo = BookResponse.ImportantInfo + " " + BookingRQ.Accommodation.RoomTypeCode.Split('|')[5].Split(';')[s].Split('*')[3];
                                     for (int f = 0; f <= BookingRQ.Accommodation.RoomTypeCode.Split('|')[5].Split(';')[s].Split('*')[4].Split(';').Length - 1; f++)
                                     {
-                                        if (BookingRQ.Accommodation.RoomTypeCode.Split('|')[5].Split(';')[s].Split('*')[4] != "") BookResponse.ImportantInfo = BookResponse.ImportantInfo + " and price is " + BookingRQ.Accommodation.RoomTypeCode.Split('|')[5].Split(';')[s].Split('*')[4].Split(';')[4].Replace(",", ".");
+                                        if (BookingRQ.Accommodation.RoomTypeCode.Split('|')[5].Split(';')[s].Split('*')[4] != "") BookResponse.ImportantInfo = BookResponse.ImportantInfo + " and price is " + BookingRQ.Accommodation.RoomTypeCode.Split('|')[5].Split(';')[s].Split('*')[8].Replace(",", ".");
 
                                     }
                                     BookResponse.ImportantInfo += "<br/>";
@@ -1392,8 +1393,8 @@ namespace HotelSources
             _requestBody.Append("<language code='ENG'/>");
             _requestBody.Append("<agent name='NorriRex' email='support@travelagency.example'/>");
 
-            _requestBody.Append("<customer name='" + BookRequest.Rooms[0].Adults[0].FirstName + "' surname='" + BookRequest.Rooms[0].Adults[0].LastName + "'>"); _requestBody.Append("<address>" + BookRequest.CustomerAddress.AddressLines[0] + "</address>"); _requestBody.Append("<city name='" + BookRequest.CustomerAddress.CityName + "' zipCode='" + BookRequest.CustomerAddress.PostalCode + "'/>"); _requestBody.Append("<country name='" + BookRequest.CustomerAddress.Country + "'/>"); _requestBody.Append("<document type='0' code='" + BookRequest.Rooms[0].Adults[0].DocumentId + "'/>"); _requestBody.Append("<contactInfo email='" + BookRequest.EmailId + "' mobilePhone='" + BookRequest.MobileNo + "'/>"); _requestBody.Append("<remarks>'" + BookRequest.Remarks + "'</remarks>"); _requestBody.Append("</customer>"); _requestBody.Append("<preBookings>");
-            _requestBody.Append("<preBooking confirmed='1' type='A' code='" + _data.GetElementsByTagName("preBooking")[0].Attributes["code"].InnerText + "' clientReference='" + BookRequest.FileBookingId + "'/>");
+            _requestBody.Append("<customer name='" + SecurityElement.Escape(BookRequest.Rooms[0].Adults[0].FirstName) + "' surname='" + SecurityElement.Escape(BookRequest.Rooms[0].Adults[0].LastName) + "'>"); _requestBody.Append("<address>" + SecurityElement.Escape(BookRequest.CustomerAddress.AddressLines[0]) + "</address>"); _requestBody.Append("<city name='" + SecurityElement.Escape(BookRequest.CustomerAddress.CityName) + "' zipCode='" + SecurityElement.Escape(BookRequest.CustomerAddress.PostalCode) + "'/>"); _requestBody.Append("<country name='" + SecurityElement.Escape(BookRequest.CustomerAddress.Country) + "'/>"); _requestBody.Append("<document type='0' code='" + SecurityElement.Escape(BookRequest.Rooms[0].Adults[0].DocumentId) + "'/>"); _requestBody.Append("<contactInfo email='" + SecurityElement.Escape(BookRequest.EmailId) + "' mobilePhone='" + SecurityElement.Escape(BookRequest.MobileNo) + "'/>"); _requestBody.Append("<remarks>'" + SecurityElement.Escape(BookRequest.Remarks) + "'</remarks>"); _requestBody.Append("</customer>"); _requestBody.Append("<preBookings>");
+            _requestBody.Append("<preBooking confirmed='1' type='A' code='" + _data.GetElementsByTagName("preBooking")[0].Attributes["code"].InnerText + "' clientReference='" + SecurityElement.Escape(BookRequest.FileBookingId) + "'/>");
             _requestBody.Append("</preBookings>");
             _requestBody.Append("</request>");
             return _requestBody.ToString();

@@ -76,7 +76,7 @@ namespace VALTENOSupplierAPI.Tests
 
         private CheckRatesRS CheckRates(string roomTypeCode)
         {
-            return Common.Deserialize<CheckRatesRS>(Run("checkrates", Example("checkrates").Replace("PASTE-ROOMTYPECODE-FROM-PRICE", roomTypeCode)));
+            return Common.Deserialize<CheckRatesRS>(Run("checkrates", Example("checkrates").Replace("PASTE-ROOMTYPECODE-FROM-PRICE", roomTypeCode).Replace("Garcia", "O'Brien")));
         }
 
         private string RoomTypeCode(int room)
@@ -89,7 +89,7 @@ namespace VALTENOSupplierAPI.Tests
         {
             string roomTypeCode = RoomTypeCode(room);
             Assert.Equal("Success", CheckRates(roomTypeCode).Status);
-            return Common.Deserialize<HotelBookRS>(Run("book", Example("book").Replace("PASTE-ROOMTYPECODE-FROM-PRICE", roomTypeCode)));
+            return Common.Deserialize<HotelBookRS>(Run("book", Example("book").Replace("PASTE-ROOMTYPECODE-FROM-PRICE", roomTypeCode).Replace("Garcia", "O'Brien")));
         }
 
         private string Log()
@@ -146,6 +146,12 @@ namespace VALTENOSupplierAPI.Tests
             Assert.StartsWith("DBL|SA|T", rooms.RoomTypes[0].RoomTypeCode);
             Assert.Contains("|H100|1|", rooms.RoomTypes[0].RoomTypeCode);
 
+            HotelRoomRS suites = Price(_search, "|H101");
+
+            Assert.Equal("08015", suites.PostCode);
+            Assert.Equal(new[] { 1540.00m, 3080.00m }, suites.RoomTypes[1].CancelPolicies.CancelPenalties.Select(p => p.AmountPercent.Amount));
+            Assert.Equal(3300.00m, suites.RoomTypes[2].CancelPolicies.CancelPenalties.Single().AmountPercent.Amount);
+
             Search(_twoCities);
             HotelRoomRS madrid = Price(_twoCities, "GT200|H200");
 
@@ -161,6 +167,7 @@ namespace VALTENOSupplierAPI.Tests
             Assert.Equal("Success", response.Status);
             Assert.Equal("352.00", response.TotalAmount);
             Assert.Equal(176.00m, response.CancelPolicies.CancelPenalties.Single().AmountPercent.Amount);
+            Assert.All(Price(_search, "|H101").RoomTypes.Skip(1), r => Assert.Equal("Success", CheckRates(r.RoomTypeCode).Status));
         }
 
         [Fact]
@@ -175,7 +182,7 @@ namespace VALTENOSupplierAPI.Tests
             Assert.Equal(110.00m, penalty.AmountPercent.Amount);
             Assert.Equal(new DateTime(2030, 6, 1), penalty.Start);
             Assert.Equal(new DateTime(2030, 6, 8), penalty.End);
-            Assert.Contains("<b>Offer:</b>Early booking 10%", response.ImportantInfo);
+            Assert.Contains("City tax<br/>Resort fee per room<br/><b>Offer:</b>Early booking 10%", response.ImportantInfo);
         }
 
         [Fact]
