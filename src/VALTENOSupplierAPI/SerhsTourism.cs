@@ -244,9 +244,9 @@ namespace HotelSources
 
                 if (GuestDetails != null)
                 {
-                    for (int Child = 0; Child <= (Convert.ToInt32(GuestDetails.Count) - 1); Child++)
+                    for (int Child = 0; Child <= GuestDetails.Count - 1; Child++)
                     {
-                        _requestBody.Append("<child age='" + GuestDetails.Age.Split(',')[Child].ToString() + "'/>");
+                        _requestBody.Append("<child age='" + GuestDetails.Age.Split(',')[Child] + "'/>");
                     }
                 }
                 
@@ -403,24 +403,24 @@ namespace HotelSources
                                                         {
                                                             cancelPolicy.AmountPercent.BasisType = AmountPercentTypeBasisType.Percent;
                                                             cancelPolicy.AmountPercent.Percent = Convert.ToDecimal(ce.Attributes["value"].InnerText.Replace(",", "."));
-                                                            commonCancel.Amount = Math.Round(Convert.ToDecimal(Convert.ToDecimal(totalAmount) * Convert.ToDecimal(Convert.ToDecimal(ce.Attributes["value"].InnerText.Replace(",", "."))) * ConversionRate) / Math.Round(Convert.ToDecimal(100)), 2);
+                                                            commonCancel.Amount = Math.Round(totalAmount * Convert.ToDecimal(ce.Attributes["value"].InnerText.Replace(",", ".")) * ConversionRate / 100, 2);
                                                         }
                                                         else if (ce.Attributes["type"].InnerText == "2")
                                                         {
                                                             cancelPolicy.AmountPercent.BasisType = AmountPercentTypeBasisType.FixedValue;
-                                                            cancelPolicy.AmountPercent.Amount = Math.Round(Convert.ToDecimal(ce.Attributes["value"].InnerText.Replace(",", ".")) * (ConversionRate), 2);
-                                                            commonCancel.Amount = Math.Round((Convert.ToDecimal(totalAmount) * ConversionRate), 2);
+                                                            cancelPolicy.AmountPercent.Amount = Math.Round(Convert.ToDecimal(ce.Attributes["value"].InnerText.Replace(",", ".")) * ConversionRate, 2);
+                                                            commonCancel.Amount = Math.Round(totalAmount * ConversionRate, 2);
 
                                                         }
                                                         else if (ce.Attributes["type"].InnerText == "3")
                                                         {
                                                             cancelPolicy.AmountPercent.BasisType = AmountPercentTypeBasisType.Nights;
-                                                            cancelPolicy.AmountPercent.NmbrOfNights = (int)Convert.ToInt16(ce.Attributes["value"].InnerText.Split(',')[0].Trim());
-                                                            commonCancel.Amount = Math.Round((Convert.ToDecimal(totalAmount) * ConversionRate), 2);
+                                                            cancelPolicy.AmountPercent.NmbrOfNights = Convert.ToInt16(ce.Attributes["value"].InnerText.Split(',')[0].Trim());
+                                                            commonCancel.Amount = Math.Round(totalAmount * ConversionRate, 2);
                                                         }
                                                         string ReleaseDate = ce.Attributes["releaseDate"].InnerText.Substring(0, 4) + "-" + ce.Attributes["releaseDate"].InnerText.Substring(4, 2) + "-" + ce.Attributes["releaseDate"].InnerText.Substring(6, 2);
                                                         CancelPolicy.getCancelPolicyDeadLine(ref cancelPolicy, _searchRequest.Agent, Convert.ToDateTime(ReleaseDate), Convert.ToDateTime(ReleaseDate), traceid, HotelSource.Serhs.ToString(), ref cancelPolicyBreakup);
-                                                        commonCancel.End = Convert.ToDateTime(_searchRequest.Request.StayDateRange.Start).AddDays(-_searchRequest.Agent.PrePaymentDeadline);
+                                                        commonCancel.End = _searchRequest.Request.StayDateRange.Start.AddDays(-_searchRequest.Agent.PrePaymentDeadline);
                                                         commonCancel.Start = Convert.ToDateTime(ReleaseDate).AddDays(-_searchRequest.Agent.PrePaymentDeadline) > DateTime.Now.Date ? Convert.ToDateTime(ReleaseDate).AddDays(-_searchRequest.Agent.PrePaymentDeadline) : DateTime.Now.Date;
                                                         CommonCancelPolicyList.Add(commonCancel);
                                                     }
@@ -430,8 +430,8 @@ namespace HotelSources
                                             {
                                                 CommonCancelPolicy commonCancel = new CommonCancelPolicy();
                                                 commonCancel.Amount = Math.Round(totalAmount * ConversionRate, 2);
-                                                commonCancel.End = Convert.ToDateTime(_searchRequest.Request.StayDateRange.Start);
-                                                commonCancel.Start = Convert.ToDateTime(DateTime.Now);
+                                                commonCancel.End = _searchRequest.Request.StayDateRange.Start;
+                                                commonCancel.Start = DateTime.Now;
                                                 CommonCancelPolicyList.Add(commonCancel);
                                                 CancelPolicy.getDefaultCancelPolicy(ref cPenalty, _searchRequest.Request.StayDateRange.End);
                                             }
@@ -455,21 +455,21 @@ namespace HotelSources
                                                     amnt.Amount = 0;
                                                     amnt.BasisType = AmountPercentTypeBasisType.FixedValue;
                                                     penalty.AmountPercent = amnt;
-                                                    penalty.Start = Convert.ToDateTime(DateTime.Now.Date).Date;
+                                                    penalty.Start = DateTime.Now.Date;
                                                     penalty.End = RemoveDuplicate[0].Date.AddDays(-1);
                                                     CancelPolicyList.Add(penalty);
                                                 }
                                             }
                                             for (int i = 0; i < DateList.Count(); i++)
                                             {
-                                                var DateLIstSorted = CommonCancelPolicyList.Where(o => o.Start.Date <= Convert.ToDateTime(DateList[i].ToString().Split('_')[0]).Date && o.End.Date >= Convert.ToDateTime(DateList[i].ToString().Split('_')[1]).Date).ToList();
+                                                var DateLIstSorted = CommonCancelPolicyList.Where(o => o.Start.Date <= Convert.ToDateTime(DateList[i].Split('_')[0]).Date && o.End.Date >= Convert.ToDateTime(DateList[i].Split('_')[1]).Date).ToList();
                                                 CancelPenaltyType penalty = new CancelPenaltyType();
                                                 AmountPercentType amnt = new AmountPercentType();
                                                 amnt.Amount = DateLIstSorted.Sum(o => o.Amount);
                                                 amnt.BasisType = AmountPercentTypeBasisType.FixedValue;
                                                 penalty.AmountPercent = amnt;
-                                                penalty.Start = Convert.ToDateTime(DateList[i].ToString().Split('_')[0]).Date;
-                                                penalty.End = Convert.ToDateTime(DateList[i].ToString().Split('_')[1]).Date;
+                                                penalty.Start = Convert.ToDateTime(DateList[i].Split('_')[0]).Date;
+                                                penalty.End = Convert.ToDateTime(DateList[i].Split('_')[1]).Date;
                                                 CancelPolicyList.Add(penalty);
                                             }
                                             string DateInfo = string.Empty;
@@ -506,7 +506,7 @@ namespace HotelSources
                             if (h.BasicPropertyInfo.BedType == null || !h.BasicPropertyInfo.BedType.Contains(bedType))
                                 h.BasicPropertyInfo.BedType += (!string.IsNullOrEmpty(h.BasicPropertyInfo.BedType) ? "," : "") + bedType;
 
-                            h.TotalAmount = Math.Round((totalAmount * ConversionRate), 2);
+                            h.TotalAmount = Math.Round(totalAmount * ConversionRate, 2);
                             ParseCount += 1;
 
                             response.HotelStays.Add(h);
@@ -701,23 +701,23 @@ namespace HotelSources
                                                     {
                                                         cancelPolicy.AmountPercent.BasisType = AmountPercentTypeBasisType.Percent;
                                                         cancelPolicy.AmountPercent.Percent = Convert.ToDecimal(ce.Attributes["value"].InnerText.Replace(",", "."));
-                                                        commonCancel.Amount = Math.Round(Convert.ToDecimal(Convert.ToDecimal(TotalAmount) * Convert.ToDecimal(Convert.ToDecimal(ce.Attributes["value"].InnerText.Replace(",", "."))) * ConversionRate) / Math.Round(Convert.ToDecimal(100)), 2);
+                                                        commonCancel.Amount = Math.Round(TotalAmount * Convert.ToDecimal(ce.Attributes["value"].InnerText.Replace(",", ".")) * ConversionRate / 100, 2);
                                                     }
                                                     else if (ce.Attributes["type"].InnerText == "2")
                                                     {
                                                         cancelPolicy.AmountPercent.BasisType = AmountPercentTypeBasisType.FixedValue;
-                                                        cancelPolicy.AmountPercent.Amount = Math.Round(Convert.ToDecimal(ce.Attributes["value"].InnerText.Replace(",", ".")) * (ConversionRate), 2);
-                                                        commonCancel.Amount = Math.Round((Convert.ToDecimal(TotalAmount) * ConversionRate), 2);
+                                                        cancelPolicy.AmountPercent.Amount = Math.Round(Convert.ToDecimal(ce.Attributes["value"].InnerText.Replace(",", ".")) * ConversionRate, 2);
+                                                        commonCancel.Amount = Math.Round(TotalAmount * ConversionRate, 2);
                                                     }
                                                     else if (ce.Attributes["type"].InnerText == "3")
                                                     {
                                                         cancelPolicy.AmountPercent.BasisType = AmountPercentTypeBasisType.Nights;
-                                                        cancelPolicy.AmountPercent.NmbrOfNights = (int)Convert.ToInt16(ce.Attributes["value"].InnerText.Split(',')[0].Trim());
-                                                        commonCancel.Amount = Math.Round((Convert.ToDecimal(TotalAmount) * ConversionRate), 2);
+                                                        cancelPolicy.AmountPercent.NmbrOfNights = Convert.ToInt16(ce.Attributes["value"].InnerText.Split(',')[0].Trim());
+                                                        commonCancel.Amount = Math.Round(TotalAmount * ConversionRate, 2);
                                                     }
                                                     string ReleaseDate = ce.Attributes["releaseDate"].InnerText.Substring(0, 4) + "-" + ce.Attributes["releaseDate"].InnerText.Substring(4, 2) + "-" + ce.Attributes["releaseDate"].InnerText.Substring(6, 2);
                                                     CancelPolicy.getCancelPolicyDeadLine(ref cancelPolicy, _searchRequest.Agent, Convert.ToDateTime(ReleaseDate), Convert.ToDateTime(ReleaseDate), traceid, HotelSource.Serhs.ToString(), ref cancelPolicyBreakup);
-                                                    commonCancel.End = Convert.ToDateTime(_searchRequest.Request.StayDateRange.Start).AddDays(-_searchRequest.Agent.PrePaymentDeadline);
+                                                    commonCancel.End = _searchRequest.Request.StayDateRange.Start.AddDays(-_searchRequest.Agent.PrePaymentDeadline);
                                                     commonCancel.Start = Convert.ToDateTime(ReleaseDate).AddDays(-_searchRequest.Agent.PrePaymentDeadline) > DateTime.Now.Date ? Convert.ToDateTime(ReleaseDate).AddDays(-_searchRequest.Agent.PrePaymentDeadline) : DateTime.Now.Date;
                                                     CommonCancelPolicyList.Add(commonCancel);
                                                 }
@@ -726,9 +726,9 @@ namespace HotelSources
                                         else
                                         {
                                             CommonCancelPolicy commonCancel1 = new CommonCancelPolicy();
-                                                        commonCancel1.Amount = Math.Round(Convert.ToDecimal(TotalAmount) * ConversionRate, 2);
-                                                        commonCancel1.End = Convert.ToDateTime(_searchRequest.Request.StayDateRange.Start);
-                                                        commonCancel1.Start = Convert.ToDateTime(DateTime.Now);
+                                                        commonCancel1.Amount = Math.Round(TotalAmount * ConversionRate, 2);
+                                                        commonCancel1.End = _searchRequest.Request.StayDateRange.Start;
+                                                        commonCancel1.Start = DateTime.Now;
                                                         CommonCancelPolicyList.Add(commonCancel1);
                                             CancelPolicy.getDefaultCancelPolicy(ref cPenalty, _searchRequest.Request.StayDateRange.End);
                                         }
@@ -753,7 +753,7 @@ namespace HotelSources
                                                 amnt.Amount = 0;
                                                 amnt.BasisType = AmountPercentTypeBasisType.FixedValue;
                                                 penalty.AmountPercent = amnt;
-                                                penalty.Start = Convert.ToDateTime(DateTime.Now.Date).Date;
+                                                penalty.Start = DateTime.Now.Date;
                                                 penalty.End = RemoveDuplicate[0].Date.AddDays(-1);
                                                 CancelPolicyList.Add(penalty);
                                             }
@@ -765,8 +765,8 @@ namespace HotelSources
                                             amnt.Amount = CommonCancelPolicyList[i].Amount;
                                             amnt.BasisType = AmountPercentTypeBasisType.FixedValue;
                                             penalty.AmountPercent = amnt;
-                                            penalty.Start = Convert.ToDateTime(DateList[i].ToString().Split('_')[0]).Date;
-                                            penalty.End = Convert.ToDateTime(DateList[i].ToString().Split('_')[1]).Date;
+                                            penalty.Start = Convert.ToDateTime(DateList[i].Split('_')[0]).Date;
+                                            penalty.End = Convert.ToDateTime(DateList[i].Split('_')[1]).Date;
                                             CancelPolicyList.Add(penalty);
                                         }
                                         List<CancelPenaltyType> CancelPolicyList2 = new List<CancelPenaltyType>();
@@ -781,7 +781,6 @@ namespace HotelSources
                                             {
                                                 if(CancelPolicyList[i].Start.Date < CancelPolicyList[i].End.Date || i == CancelPolicyList.Count - 1)
                                                 {
-                                                    CancelPolicyList[i].End = CancelPolicyList[i].End;
                                                     CancelPolicyList2.Add(CancelPolicyList[i]);
                                                 }
                                                 else
@@ -825,7 +824,7 @@ namespace HotelSources
 
                                         string ReModelKey = "|" + EncryptInfo(Convert.ToString(comparearray1.TotalPrice), HtlNode.Attributes["currencyCode"].Value, Date.Date);
                                         comparearray1.RoomTypeCode = comparearray1.RoomTypeCode + "|" + _response.SourceId.ToString() + ReModelKey;// encrypted Message
-                                        comparearray1.TotalPrice = Math.Round((comparearray1.TotalPrice * ConversionRate), 2);
+                                        comparearray1.TotalPrice = Math.Round(comparearray1.TotalPrice * ConversionRate, 2);
                                         CancelPenaltiesType pen11 = new CancelPenaltiesType();
                                         if (CancelPolicyList != null && CancelPolicyList.Count > 0)
                                         {
@@ -1022,23 +1021,23 @@ namespace HotelSources
                                 {
                                     cancelPolicy.AmountPercent.BasisType = AmountPercentTypeBasisType.Percent;
                                     cancelPolicy.AmountPercent.Percent = Convert.ToDecimal(ce.Attributes["value"].InnerText.Replace(",", "."));
-                                    commonCancel.Amount = Math.Round(Convert.ToDecimal(Convert.ToDecimal(TotalPrice) * Convert.ToDecimal(Convert.ToDecimal(ce.Attributes["value"].InnerText.Replace(",", "."))) * ConversionRate) / Math.Round(Convert.ToDecimal(100)), 2);
+                                    commonCancel.Amount = Math.Round(Convert.ToDecimal(TotalPrice) * Convert.ToDecimal(ce.Attributes["value"].InnerText.Replace(",", ".")) * ConversionRate / 100, 2);
 
                                 }
                                 else if (ce.Attributes["type"].InnerText == "2")
                                 {
                                     cancelPolicy.AmountPercent.BasisType = AmountPercentTypeBasisType.FixedValue;
-                                    cancelPolicy.AmountPercent.Amount = Math.Round(Convert.ToDecimal(ce.Attributes["value"].InnerText.Replace(",", ".")) * (ConversionRate), 2);
-                                    commonCancel.Amount = Math.Round((Convert.ToDecimal(TotalPrice) * ConversionRate), 2);
+                                    cancelPolicy.AmountPercent.Amount = Math.Round(Convert.ToDecimal(ce.Attributes["value"].InnerText.Replace(",", ".")) * ConversionRate, 2);
+                                    commonCancel.Amount = Math.Round(Convert.ToDecimal(TotalPrice) * ConversionRate, 2);
                                 }
                                 else if (ce.Attributes["type"].InnerText == "3")
                                 {
                                     cancelPolicy.AmountPercent.BasisType = AmountPercentTypeBasisType.Nights;
-                                    cancelPolicy.AmountPercent.NmbrOfNights = (int)Convert.ToInt16(ce.Attributes["value"].InnerText.Split(',')[0].Trim());
-                                    commonCancel.Amount = Math.Round((Convert.ToDecimal(TotalPrice) * ConversionRate), 2);
+                                    cancelPolicy.AmountPercent.NmbrOfNights = Convert.ToInt16(ce.Attributes["value"].InnerText.Split(',')[0].Trim());
+                                    commonCancel.Amount = Math.Round(Convert.ToDecimal(TotalPrice) * ConversionRate, 2);
                                 }
                                 string ReleaseDate = ce.Attributes["releaseDate"].InnerText.Substring(0, 4) + "-" + ce.Attributes["releaseDate"].InnerText.Substring(4, 2) + "-" + ce.Attributes["releaseDate"].InnerText.Substring(6, 2);
-                                commonCancel.End = Convert.ToDateTime(CheckRatesRequest.StayDateRange.Start).AddDays(-CheckRatesRequest.Agent.PrePaymentDeadline);
+                                commonCancel.End = CheckRatesRequest.StayDateRange.Start.AddDays(-CheckRatesRequest.Agent.PrePaymentDeadline);
                                 commonCancel.Start = Convert.ToDateTime(ReleaseDate).AddDays(-CheckRatesRequest.Agent.PrePaymentDeadline) > DateTime.Now.Date ? Convert.ToDateTime(ReleaseDate).AddDays(-CheckRatesRequest.Agent.PrePaymentDeadline) : DateTime.Now.Date;
                                 CommonCancelPolicyList.Add(commonCancel);
                             }
@@ -1047,8 +1046,8 @@ namespace HotelSources
                         {
                             CommonCancelPolicy commonCancel = new CommonCancelPolicy();
                             commonCancel.Amount = Math.Round(Convert.ToDecimal(TotalPrice) * ConversionRate, 2);
-                            commonCancel.End = Convert.ToDateTime(CheckRatesRequest.StayDateRange.Start);
-                            commonCancel.Start = Convert.ToDateTime(DateTime.Now);
+                            commonCancel.End = CheckRatesRequest.StayDateRange.Start;
+                            commonCancel.Start = DateTime.Now;
                             CommonCancelPolicyList.Add(commonCancel);
 
                         }
@@ -1071,7 +1070,7 @@ namespace HotelSources
                                 amnt.Amount = 0;
                                 amnt.BasisType = AmountPercentTypeBasisType.FixedValue;
                                 penalty.AmountPercent = amnt;
-                                penalty.Start = Convert.ToDateTime(DateTime.Now.Date).Date;
+                                penalty.Start = DateTime.Now.Date;
                                 penalty.End = RemoveDuplicate[0].Date.AddDays(-1);
                                 CancelPolicyList.Add(penalty);
                             }
@@ -1083,8 +1082,8 @@ namespace HotelSources
                             amnt.Amount = CommonCancelPolicyList[i].Amount;
                             amnt.BasisType = AmountPercentTypeBasisType.FixedValue;
                             penalty.AmountPercent = amnt;
-                            penalty.Start = Convert.ToDateTime(DateList[i].ToString().Split('_')[0]).Date;
-                            penalty.End = Convert.ToDateTime(DateList[i].ToString().Split('_')[1]).Date;
+                            penalty.Start = Convert.ToDateTime(DateList[i].Split('_')[0]).Date;
+                            penalty.End = Convert.ToDateTime(DateList[i].Split('_')[1]).Date;
                             CancelPolicyList.Add(penalty);
                         }
                         List<CancelPenaltyType> CancelPolicyList2 = new List<CancelPenaltyType>();
@@ -1099,7 +1098,6 @@ namespace HotelSources
                             {
                                 if (CancelPolicyList[i].Start.Date < CancelPolicyList[i].End.Date || i == CancelPolicyList.Count - 1)
                                 {
-                                    CancelPolicyList[i].End = CancelPolicyList[i].End;
                                     CancelPolicyList2.Add(CancelPolicyList[i]);
                                 }
                                 else
@@ -1226,7 +1224,7 @@ namespace HotelSources
                 {
                     Core.Audit.HotelBookingLog(traceid, EventType.Book.ToString(), "Serhs Book:- error while generating book request: Exception- " + ex.Message, "", "", false);
                 }
-                if (Request != string.Empty && Convert.ToString(ConfigurationManager.AppSettings["IsBookingLive"]) == "1" && GetSupplierRS(Request, HotelActionURL, ref BookRS))
+                if (Request != string.Empty && ConfigurationManager.AppSettings["IsBookingLive"] == "1" && GetSupplierRS(Request, HotelActionURL, ref BookRS))
                 {
                     try
                     {
@@ -1312,12 +1310,12 @@ namespace HotelSources
                                 else if (ce.Attributes["type"].InnerText == "2")
                                 {
                                     cancelPolicy.AmountPercent.BasisType = AmountPercentTypeBasisType.FixedValue;
-                                    cancelPolicy.AmountPercent.Amount = Math.Round(Convert.ToDecimal(ce.Attributes["value"].InnerText.Replace(",", ".")) * (ConversionRate), 2);
+                                    cancelPolicy.AmountPercent.Amount = Math.Round(Convert.ToDecimal(ce.Attributes["value"].InnerText.Replace(",", ".")) * ConversionRate, 2);
                                 }
                                 else if (ce.Attributes["type"].InnerText == "3")
                                 {
                                     cancelPolicy.AmountPercent.BasisType = AmountPercentTypeBasisType.Nights;
-                                    cancelPolicy.AmountPercent.NmbrOfNights = (int)Convert.ToInt16(ce.Attributes["value"].InnerText.Split(',')[0].Trim());
+                                    cancelPolicy.AmountPercent.NmbrOfNights = Convert.ToInt16(ce.Attributes["value"].InnerText.Split(',')[0].Trim());
                                 }
 
                                 DateTime endDate = BookingRQ.StayDateRange.Start;
@@ -1325,7 +1323,7 @@ namespace HotelSources
                                     endDate = Convert.ToDateTime(cancellationPolicyList[i + 1].SelectSingleNode("@releaseDate").InnerText.Substring(0, 4) + "-" + cancellationPolicyList[i + 1].SelectSingleNode("@releaseDate").InnerText.Substring(4, 2) + "-" + cancellationPolicyList[i + 1].SelectSingleNode("@releaseDate").InnerText.Substring(6, 2)).AddDays(-1);
                                 string ReleaseDate = ce.Attributes["releaseDate"].InnerText.Substring(0, 4) + "-" + ce.Attributes["releaseDate"].InnerText.Substring(4, 2) + "-" + ce.Attributes["releaseDate"].InnerText.Substring(6, 2);
                                 HotelBookingEngine.CancelPolicy.getCancelPolicyDeadLine(ref cancelPolicy, BookingRQ.Agent, Convert.ToDateTime(ReleaseDate),
-                                    cancellationPolicyList.Count == 1 ? Convert.ToDateTime(BookingRQ.StayDateRange.Start) : Convert.ToDateTime(endDate), traceid, HotelSource.Serhs.ToString(),ref cancellationPenaltyList);
+                                    cancellationPolicyList.Count == 1 ? BookingRQ.StayDateRange.Start : endDate, traceid, HotelSource.Serhs.ToString(),ref cancellationPenaltyList);
                                 i++;
                             }
                             cPenalty.CancelPenalties = cancellationPenaltyList.ToArray();
