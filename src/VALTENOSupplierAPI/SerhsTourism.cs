@@ -534,7 +534,7 @@ namespace HotelSources
                      message = string.Empty;
                 HotelRoomRS _response = new HotelRoomRS();
                 List<RoomsType> roomarray = new List<RoomsType>();
-                List<RoomsType> comparearray = null;
+                List<RoomsType> roomRates = null;
                 List<RoomsType> compare = new List<RoomsType>();
                 BasicAmenity _bAmenity = new BasicAmenity();
                 string strHotelDescription = string.Empty;
@@ -587,8 +587,8 @@ namespace HotelSources
                             List<string> roomType = new List<string>();
                             List<string> boardBasis = new List<string>();
                             RoomsType roomS = new RoomsType();
-                            comparearray = new List<RoomsType>();
-                            RoomsType comparearray1 = new RoomsType();
+                            roomRates = new List<RoomsType>();
+                            RoomsType roomRate = new RoomsType();
                             foreach (XmlNode node in h.SelectNodes("concepts/concept"))
                             {
                                 string CancellationID = string.Empty;
@@ -599,8 +599,8 @@ namespace HotelSources
                                 {
                                     roomType = new List<string>();
                                     boardBasis = new List<string>();
-                                    comparearray1 = new RoomsType();
-                                    comparearray1.Status = "CheckRates";
+                                    roomRate = new RoomsType();
+                                    roomRate.Status = "CheckRates";
                                     for (int j = 0; j < _searchRequest.Request.Rooms.Length; j++)
                                     {
                                         boardBasis.Add(room.Attributes["name"].InnerText.Replace(".", ""));
@@ -608,9 +608,9 @@ namespace HotelSources
                                             roomType.Add(node.Attributes["name"].InnerText.Replace(".", ""));
                                     }
                                     if (boardBasis.All(x => x.Contains(room.Attributes["name"].InnerText.Replace(".", ""))))
-                                        comparearray1.FilterMealType = HotelBookingEngine.MapHotelBoardBasis.GetMappedBoardBasis(room.Attributes["name"].InnerText.Replace(".", "").ToUpper());
-                                    comparearray1.RoomType = HotelRoomsInfo.GetHotelRoomInfo(roomType);
-                                    comparearray1.BoardBasis = HotelRoomsInfo.GetHotelRoomInfo(boardBasis);
+                                        roomRate.FilterMealType = HotelBookingEngine.MapHotelBoardBasis.GetMappedBoardBasis(room.Attributes["name"].InnerText.Replace(".", "").ToUpper());
+                                    roomRate.RoomType = HotelRoomsInfo.GetHotelRoomInfo(roomType);
+                                    roomRate.BoardBasis = HotelRoomsInfo.GetHotelRoomInfo(boardBasis);
                                     if (room.Attributes["cancelPolicyId"] != null)
                                         CancellationID = room.Attributes["cancelPolicyId"].InnerText;
                                     string OfferID = string.Empty;
@@ -618,30 +618,30 @@ namespace HotelSources
                                     if (offerNode.Count > 0 && offerNode[0].Attributes["name"] != null)
                                     {
                                         OfferID = offerNode[0].Attributes["code"].Value + "^" + offerNode[0].Attributes["name"].Value;
-                                        comparearray1.Offer = offerNode[0].Attributes["name"].Value;
+                                        roomRate.Offer = offerNode[0].Attributes["name"].Value;
                                     }
                                     XmlNodeList supplinfoNodes = room.SelectNodes("extraCharges/extraCharge");
                                     string supplinfo = string.Empty;
                                     if (supplinfoNodes.Count > 0)
                                     {
                                         message = string.Empty;
-                                        foreach (XmlNode as1 in supplinfoNodes) // supplment Additional property
+                                        foreach (XmlNode extraCharge in supplinfoNodes) // supplment Additional property
                                         {
-                                            message += (!string.IsNullOrEmpty(message) ? "<br/>" : "") + as1.Attributes["name"].InnerText + (as1.Attributes["code"].InnerText != "CITYTAX" ? " " + as1.Attributes["type"].InnerText : "");
-                                            XmlNodeList supplinfoNodes1 = node.SelectNodes("prices/price");
+                                            message += (!string.IsNullOrEmpty(message) ? "<br/>" : "") + extraCharge.Attributes["name"].InnerText + (extraCharge.Attributes["code"].InnerText != "CITYTAX" ? " " + extraCharge.Attributes["type"].InnerText : "");
+                                            XmlNodeList priceNodes = node.SelectNodes("prices/price");
                                             string extrainfo = string.Empty;
-                                            if (supplinfoNodes1 != null && supplinfoNodes1.Count > 0)
+                                            if (priceNodes != null && priceNodes.Count > 0)
                                             {
-                                                foreach (XmlNode priceNode in supplinfoNodes1)
+                                                foreach (XmlNode priceNode in priceNodes)
                                                 {
-                                                    extrainfo = (extrainfo != "" ? "," : "") + as1.Attributes["start"].InnerText + "*" + as1.Attributes["end"].InnerText + "*"
-                                                        + as1.Attributes["from"].InnerText + "*" + as1.Attributes["to"].InnerText + "*" + as1.Attributes["amount"].InnerText + "*" + as1.Attributes["currencyCode"].InnerText + "*" + as1.Attributes["type"].InnerText;
+                                                    extrainfo = (extrainfo != "" ? "," : "") + extraCharge.Attributes["start"].InnerText + "*" + extraCharge.Attributes["end"].InnerText + "*"
+                                                        + extraCharge.Attributes["from"].InnerText + "*" + extraCharge.Attributes["to"].InnerText + "*" + extraCharge.Attributes["amount"].InnerText + "*" + extraCharge.Attributes["currencyCode"].InnerText + "*" + extraCharge.Attributes["type"].InnerText;
                                                 }
-                                                message += supplinfoNodes1[0].Attributes["amount"].InnerText;
+                                                message += priceNodes[0].Attributes["amount"].InnerText;
                                             }
 
-                                            comparearray1.AdditionalDetails = message;
-                                            supplinfo += (supplinfo != "" ? ";" : "") + as1.Attributes["code"].InnerText + "*" + as1.Attributes["name"].InnerText + "*" + as1.Attributes["obligatory"].InnerText + "*" + as1.Attributes["type"].InnerText + "*" + extrainfo;
+                                            roomRate.AdditionalDetails = message;
+                                            supplinfo += (supplinfo != "" ? ";" : "") + extraCharge.Attributes["code"].InnerText + "*" + extraCharge.Attributes["name"].InnerText + "*" + extraCharge.Attributes["obligatory"].InnerText + "*" + extraCharge.Attributes["type"].InnerText + "*" + extrainfo;
                                         }
 
                                     }
@@ -674,10 +674,10 @@ namespace HotelSources
                                           
                                         }
                                         #endregion
-                                        comparearray1.TotalPrice = TotalAmount;
-                                        comparearray1.RoomTypeCode = node.Attributes["code"].InnerText + "|" + room.Attributes["code"].InnerText + "|" + room.Attributes["ticket"].InnerText + "|" + accType + "|" + OfferID + "|" + supplinfo + "|" + h.Attributes["code"].InnerText;
-                                        comparearray1.RoomAmenities = _bAmenity;
-                                        comparearray1.OtherFacilities = strHotelDescription;
+                                        roomRate.TotalPrice = TotalAmount;
+                                        roomRate.RoomTypeCode = node.Attributes["code"].InnerText + "|" + room.Attributes["code"].InnerText + "|" + room.Attributes["ticket"].InnerText + "|" + accType + "|" + OfferID + "|" + supplinfo + "|" + h.Attributes["code"].InnerText;
+                                        roomRate.RoomAmenities = _bAmenity;
+                                        roomRate.OtherFacilities = strHotelDescription;
 
                                         #endregion TotalPrice
 
@@ -808,7 +808,7 @@ namespace HotelSources
                                         DateTime Date = new DateTime();
                                         if (CancelleationList.Count() > 0)
                                         {
-                                            comparearray1.CnxPolicy = "Non Refundable";
+                                            roomRate.CnxPolicy = "Non Refundable";
                                             Date = DateTime.Now.Date;
                                         }
 
@@ -818,27 +818,27 @@ namespace HotelSources
                                             List<DateTime> RemoveDuplicate = CommonCancelPolicyList.Select(o => o.Start).Distinct().ToList();
                                             Date = RemoveDuplicate[0];
                                             Date = Date.AddDays(_searchRequest.Agent.PrePaymentDeadline);
-                                            comparearray1.CnxPolicy = "Free CXL until " + RemoveDuplicate[0].ToString("dd/MM/yyyy");
+                                            roomRate.CnxPolicy = "Free CXL until " + RemoveDuplicate[0].ToString("dd/MM/yyyy");
 
                                         }
 
-                                        string ReModelKey = "|" + EncryptInfo(Convert.ToString(comparearray1.TotalPrice), HtlNode.Attributes["currencyCode"].Value, Date.Date);
-                                        comparearray1.RoomTypeCode = comparearray1.RoomTypeCode + "|" + _response.SourceId.ToString() + ReModelKey;// encrypted Message
-                                        comparearray1.TotalPrice = Math.Round(comparearray1.TotalPrice * ConversionRate, 2);
-                                        CancelPenaltiesType pen11 = new CancelPenaltiesType();
+                                        string ReModelKey = "|" + EncryptInfo(Convert.ToString(roomRate.TotalPrice), HtlNode.Attributes["currencyCode"].Value, Date.Date);
+                                        roomRate.RoomTypeCode = roomRate.RoomTypeCode + "|" + _response.SourceId.ToString() + ReModelKey;// encrypted Message
+                                        roomRate.TotalPrice = Math.Round(roomRate.TotalPrice * ConversionRate, 2);
+                                        CancelPenaltiesType penalties = new CancelPenaltiesType();
                                         if (CancelPolicyList != null && CancelPolicyList.Count > 0)
                                         {
                                             CancelPolicyList = CancelPolicyList.Where(o => o.AmountPercent.Amount != 0).ToList();
-                                            pen11.CancelPenalties = CancelPolicyList.ToArray();
+                                            penalties.CancelPenalties = CancelPolicyList.ToArray();
                                         }
                                         else
-                                            CancelPolicy.getDefaultCancelPolicy(ref pen11, _searchRequest.Request.StayDateRange.End);
+                                            CancelPolicy.getDefaultCancelPolicy(ref penalties, _searchRequest.Request.StayDateRange.End);
 
-                                        if (comparearray1.CancelPolicies != null && comparearray1.CancelPolicies.CancelPenalties.Length != 0)
-                                            comparearray1.CancelPolicies.CancelPenalties = pen11.CancelPenalties.ToArray();
+                                        if (roomRate.CancelPolicies != null && roomRate.CancelPolicies.CancelPenalties.Length != 0)
+                                            roomRate.CancelPolicies.CancelPenalties = penalties.CancelPenalties.ToArray();
                                         else
-                                            comparearray1.CancelPolicies = pen11;
-                                        comparearray.Add(comparearray1);
+                                            roomRate.CancelPolicies = penalties;
+                                        roomRates.Add(roomRate);
 
 
                                         #endregion
@@ -846,7 +846,7 @@ namespace HotelSources
                                     }
                                 }
                             }
-                            _response.RoomTypes = comparearray.ToArray();
+                            _response.RoomTypes = roomRates.ToArray();
                             result = Common.Serialize(_response);
                         }
                     }
@@ -1119,13 +1119,13 @@ namespace HotelSources
 
                         }
 
-                        CancelPenaltiesType pen11 = new CancelPenaltiesType();
+                        CancelPenaltiesType penalties = new CancelPenaltiesType();
                         if (CancelPolicyList != null && CancelPolicyList.Count > 0)
                         {
                             CancelPolicyList = CancelPolicyList.Where(o => o.AmountPercent.Amount != 0).ToList();
-                            pen11.CancelPenalties = CancelPolicyList.ToArray();
+                            penalties.CancelPenalties = CancelPolicyList.ToArray();
                             cPenalty.CancelPenalties = CancelPolicyList.ToArray();
-                            _preBookResponse.CancelPolicies = pen11;
+                            _preBookResponse.CancelPolicies = penalties;
                         }
                         try
                         {
