@@ -268,10 +268,7 @@ namespace HotelSources
 
                 if (HtlNode != null)
                 {
-                    List<string> Categories = new List<string>();
-
                     decimal totalAmount = 0;
-                    int roomCount = 1;
                     string mealType = string.Empty, bedType = string.Empty;
                     decimal ConversionRate = _searchRequest.CurrencyConversion.Where(x => x.FromCurrency == "EUR").FirstOrDefault().CurrentConversionFactor;
                     if (_searchRequest.dsHotelData == null)
@@ -319,7 +316,6 @@ namespace HotelSources
                         }
                         #endregion
                         totalAmount = 0;
-                        roomCount = 1;
                         mealType = string.Empty;
                         bedType = string.Empty;
                         XmlNodeList conceptNodes = hotel.SelectNodes("concepts/concept");
@@ -472,25 +468,15 @@ namespace HotelSources
                                                 penalty.End = Convert.ToDateTime(DateList[i].Split('_')[1]).Date;
                                                 CancelPolicyList.Add(penalty);
                                             }
-                                            string DateInfo = string.Empty;
-                                            for (int pen = 0; pen < CancelPolicyList.Count(); pen++)
-                                            {
-                                                DateInfo += " " + CancelPolicyList[pen].Start.Date.ToString("dd/MM/yyyy") + " - " + CancelPolicyList[pen].End.Date.ToString("dd/MM/yyyy") + " - " + CancelPolicyList[pen].AmountPercent.Amount + " ";
-
-                                            }
-                                            DateTime Date = new DateTime();
                                             if (CancelleationList.Count() > 0)
                                             {
                                                 h.BasicPropertyInfo.CnxPolicy = "Non Refundable";
-                                                Date = DateTime.Now.Date;
                                             }
 
 
                                             else
                                             {
                                                 List<DateTime> RemoveDuplicate = CommonCancelPolicyList.Select(o => o.Start).Distinct().ToList();
-                                                Date = RemoveDuplicate[0];
-                                                Date = Date.AddDays(_searchRequest.Agent.PrePaymentDeadline);
                                                 h.BasicPropertyInfo.CnxPolicy = "Free CXL until " + RemoveDuplicate[0].ToString("dd/MM/yyyy");
 
                                             }
@@ -498,7 +484,6 @@ namespace HotelSources
                                     }
                                 }
                             }
-                            roomCount++;
                         }
 
                         if (totalAmount > 0)
@@ -528,14 +513,9 @@ namespace HotelSources
             {
                 #region MyRegion
                 string[] id = hotelId.Split('|');
-                string checkIn = string.Empty,
-                     checkOut = string.Empty,
-                     sRooms = string.Empty,
-                     message = string.Empty;
+                string message = string.Empty;
                 HotelRoomRS _response = new HotelRoomRS();
-                List<RoomsType> roomarray = new List<RoomsType>();
                 List<RoomsType> roomRates = null;
-                List<RoomsType> compare = new List<RoomsType>();
                 BasicAmenity _bAmenity = new BasicAmenity();
                 string strHotelDescription = string.Empty;
                 XmlDocument XMLdoc = new System.Xml.XmlDocument();
@@ -546,7 +526,6 @@ namespace HotelSources
                 _response.TimeStamp = System.DateTime.Now;
                 _response.SourceId = (int)HotelSource.Serhs;
 
-                Request request = _searchRequest.Request;
                 decimal ConversionRate = _searchRequest.CurrencyConversion.Where(x => x.FromCurrency == "EUR").FirstOrDefault().CurrentConversionFactor;
 
                 XmlNode HtlNode = XMLdoc.SelectSingleNode("HotelResults/response/accommodations");
@@ -586,14 +565,11 @@ namespace HotelSources
                             HotelProperty.GetCityInfo(ref _response, _searchRequest.Request.HotelCity);
                             List<string> roomType = new List<string>();
                             List<string> boardBasis = new List<string>();
-                            RoomsType roomS = new RoomsType();
                             roomRates = new List<RoomsType>();
                             RoomsType roomRate = new RoomsType();
                             foreach (XmlNode node in h.SelectNodes("concepts/concept"))
                             {
                                 string CancellationID = string.Empty;
-
-                                XmlNode ConceptNode = node.ParentNode;
 
                                 foreach (XmlNode room in node.SelectNodes("boards/board"))
                                 {
@@ -798,13 +774,6 @@ namespace HotelSources
                                         CancelPolicyList.Clear();
                                         CancelPolicyList = CancelPolicyList2;
 
-                                        string DateInfo = string.Empty;
-                                        for (int pen = 0; pen < CancelPolicyList.Count(); pen++)
-                                        {
-                                            DateInfo += " " + CancelPolicyList[pen].Start.Date.ToString("dd/MM/yyyy") + " - " + CancelPolicyList[pen].End.Date.ToString("dd/MM/yyyy") + " - " + CancelPolicyList[pen].AmountPercent.Amount + " ";
-
-                                        }
-
                                         DateTime Date = new DateTime();
                                         if (CancelleationList.Count() > 0)
                                         {
@@ -1006,7 +975,6 @@ namespace HotelSources
                         }
 
                         XmlNodeList cancellationPolicyList = xmlDoc.SelectNodes("response/cancelPolicies/cancelPolicy");
-                        CancelPenaltiesType cPenalty = new CancelPenaltiesType();
                         List<CommonCancelPolicy> CommonCancelPolicyList = new List<CommonCancelPolicy>();
                         List<CancelPenaltyType> CancelPolicyList = new List<CancelPenaltyType>();
                         if (cancellationPolicyList != null && cancellationPolicyList.Count > 0)
@@ -1112,19 +1080,12 @@ namespace HotelSources
                         }
                         CancelPolicyList.Clear();
                         CancelPolicyList = CancelPolicyList2;
-                        string DateInfo = string.Empty;
-                        for (int pen = 0; pen < CancelPolicyList.Count(); pen++)
-                        {
-                            DateInfo += " " + CancelPolicyList[pen].Start.Date.ToString("dd/MM/yyyy") + " - " + CancelPolicyList[pen].End.Date.ToString("dd/MM/yyyy") + " - " + CancelPolicyList[pen].AmountPercent.Amount + " ";
-
-                        }
 
                         CancelPenaltiesType penalties = new CancelPenaltiesType();
                         if (CancelPolicyList != null && CancelPolicyList.Count > 0)
                         {
                             CancelPolicyList = CancelPolicyList.Where(o => o.AmountPercent.Amount != 0).ToList();
                             penalties.CancelPenalties = CancelPolicyList.ToArray();
-                            cPenalty.CancelPenalties = CancelPolicyList.ToArray();
                             _preBookResponse.CancelPolicies = penalties;
                         }
                         try
@@ -1208,7 +1169,6 @@ namespace HotelSources
         public string Book(HotelBookRQ BookRequest)
         {
             string BookResult = string.Empty;
-            string BookRQ = string.Empty;
             string BookRS = string.Empty;
             traceid = BookRequest.TraceId;
             bool status = false;
